@@ -1,0 +1,474 @@
+using Amazon;
+using Amazon.Runtime;
+using Amazon.S3;
+using Amazon.S3.Model;
+using CommonFunc;
+using Ionic.Zip;
+using Microsoft.Win32;
+using SharpVectors.Converters;
+using System;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace WelriDor
+{
+    public partial class ProcessUSBWindows : Window
+    {
+        // 錯誤狀態管理
+        public enum WarningType
+        {
+            NoInternet,
+            USBDisconnected,
+            ConnectionError,
+            DownloadStalled,
+            Custom
+        }
+
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            DebugConfig.Log("ProcessUSBWindows - Window_Loaded");
+
+            // Step 1: Prevent system sleep during operations
+            PreventSystemSleep();
+
+            // Step 2: Initialize UI
+            ProcessInfo.Text = "Initializing...";
+            appVersion.Content = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            Topmost = false;
+            Activated += (_, __) =>
+            {
+                Topmost = true;
+                Topmost = false;
+            };
+
+            // Step 4: Determine the workflow
+            bskipUSB = false;
+
+            // Step 5: Execute workflow
+            if (!bskipUSB)
+            {
+                DebugConfig.Log("Starting USB format process");
+
+                // Disable suspend button during formatting
+                SuspendBTN.IsEnabled = false;
+                SuspendBTN.Opacity = 0.5;
+
+                // Update status
+                ProcessInfo.Text = $"{sDiskDescription} is formatting...";
+                ExtensionMethods.Refresh(ProcessInfo);
+                ProcessInfo.UpdateLayout();
+                UpdateLayout();
+
+                // Start USB format timer
+                USBFormatTimer = new DispatcherTimer();
+                USBFormatTimer.Tick += new EventHandler(USBFormatTimerProcess);
+                USBFormatTimer.Interval = new TimeSpan(0, 0, 0, 0, 1000);
+                USBFormatTimer.Start();
+            }
+            else
+            {
+                DebugConfig.Log("Skipping USB format, starting download");
+
+                // Skip format and go directly to preparation
+                ProcessInfo.Text = "[DEBUG] Preparing download simulation...";
+                ExtensionMethods.Refresh(ProcessInfo);
+                ProcessInfo.UpdateLayout();
+                UpdateLayout();
+
+                DownloadUSBBootFiles();
+            }
+
+            DownLoadHDITimer = new DispatcherTimer();
+            DownLoadHDITimer.Tick += new EventHandler(DownLoadHDITimerProcess);
+            DownLoadHDITimer.Interval = new TimeSpan(0, 0, 0, 0, 1000);//1s
+        }
+
+        /// <summary>
+        /// Starts or resumes one download into savePath\saveFileName. Only one run may own the
+        /// shared download fields at a time: activeDownloadTask is swapped for this call's task,
+        /// and that task always completes in the finally block, so a later call can wait on it.
+        /// </summary>
+        private async void DownloadFileWithResume(string downloadUrl, string saveFileName, string savePath, bool isAutoRetry, string fileType)
+        {
+            var completionSource = new TaskCompletionSource<bool>();
+            // The exchange happens before any await, so a second call that arrives during the wait
+            // below finds this call's task and waits on it rather than on the older one.
+            Task previousTask = Interlocked.Exchange(ref activeDownloadTask, completionSource.Task);
+            if (previousTask != null && !previousTask.IsCompleted)
+            {
+                DebugConfig.Log("Previous download task still running, aborting it and waiting for exit...");
+                // Pausing cancels the older run so it releases the partial file and the shared
+                // fields. The wait is capped at 15 s so a run that is stuck cannot block a new
+                // start forever.
+                PauseResumableDownload();
+                Task finishedTask = await Task.WhenAny(previousTask, Task.Delay(15000));
+                if (finishedTask != previousTask)
+                {
+                    DebugConfig.Log("Previous download task did not exit within 15s");
+                    _ = LogData(ServiceLogPath, "Warning: previous download task did not exit within 15s");
+                    PauseResumableDownload();
+                }
+            }
+
+            // A pause requested while the older run was being waited on wins over this start. The
+            // completion source is still resolved so any caller waiting on it is not left hanging.
+            if (isDownloadPaused)
+            {
+                DebugConfig.Log("DownloadFileWithResume - paused during wait for previous task, abort start");
+                completionSource.TrySetResult(true);
+                return;
+            }
+
+            CancellationTokenSource cts = null;
+            HttpResponseMessage response = null;
+            try
+            {
+                try
+                {
+                    // Only a user-initiated start clears the retry counter. An automatic retry
+                    // keeps counting so the retry limit can still be reached.
+                    if (!isAutoRetry)
+                        Interlocked.Exchange(ref autoRetryCount, 0);
+                    isAutoRetrying = false;
+                    if (autoRetryCts != null)
+                    {
+                        autoRetryCts.Cancel();
+                        autoRetryCts.Dispose();
+                        autoRetryCts = null;
+                    }
+
+                    currentDownloadURL = downloadUrl;
+                    currentSavePath = savePath;
+                    currentSaveFileName = saveFileName;
+                    currentFileType = fileType;
+
+                    if (!Directory.Exists(savePath))
+                        Directory.CreateDirectory(savePath);
+
+                    string fullPath = Path.Combine(savePath, saveFileName);
+                    sDownloadFilePath = fullPath;
+                    sDownloadFileName = saveFileName;
+                    sDownloadFolder = savePath;
+                    sDwonloadFileType = fileType;
+
+                    // The client is created once and reused across retries and resumes. The 24 h
+                    // timeout covers the whole transfer, because the response is read as a stream
+                    // after the headers arrive.
+                    if (resumableHttpClient == null)
+                    {
+                        var handler = new HttpClientHandler();
+                        resumableHttpClient = new HttpClient(handler);
+                        resumableHttpClient.Timeout = TimeSpan.FromHours(24);
+                        resumableHttpClient.DefaultRequestHeaders.UserAgent.ParseAdd("PrivobexRecoveryMediaUtility/2.0");
+                    }
+
+                    cts = new CancellationTokenSource();
+                    downloadCts = cts;
+                    previouslyDownloadedBytes = 0;
+
+                    // The file length on disk becomes the resume offset, so the partial file must
+                    // be complete up to its last byte. A run that is still writing could extend it
+                    // after this point.
+                    if (File.Exists(fullPath))
+                    {
+                        // Wait until a previous download has released the partial file
+                        for (int attempt = 0; attempt < 10; attempt++)
+                        {
+                            try
+                            {
+                                using (new FileStream(fullPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                                {
+                                }
+                                break;
+                            }
+                            catch (IOException)
+                            {
+                                DebugConfig.Log($"Partial file still locked by previous download, waiting... ({attempt + 1}/10)");
+                                await Task.Delay(1000);
+                            }
+                            catch (UnauthorizedAccessException)
+                            {
+                                DebugConfig.Log($"Partial file access denied, waiting... ({attempt + 1}/10)");
+                                await Task.Delay(1000);
+                            }
+                        }
+
+                        previouslyDownloadedBytes = new FileInfo(fullPath).Length;
+                        DebugConfig.Log($"Found existing partial file: {previouslyDownloadedBytes} bytes");
+                    }
+
+                    var request = new HttpRequestMessage(HttpMethod.Get, downloadUrl);
+                    isResumeDownload = false;
+                    // A Range of "bytes=N-" asks only for the part after the bytes already saved.
+                    // With an empty or missing file the full file is requested without a Range.
+                    if (previouslyDownloadedBytes > 0)
+                    {
+                        request.Headers.Range = new RangeHeaderValue(previouslyDownloadedBytes, null);
+                        isResumeDownload = true;
+                        DebugConfig.Log($"Resuming download from byte {previouslyDownloadedBytes}");
+                    }
+
+                    StartDownloadCheckTimer();
+                    isDownloadActive = true;
+                    isDownloadPaused = false;
+                    downloadedBytes = previouslyDownloadedBytes;
+
+                    response = await resumableHttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+                    activeDownloadResponse = response;
+                    TryLogSessionInfoOnce();
+
+                    // Only 200 and 206 count as success. Any other status, for example an error
+                    // page, is thrown so it is never written into the file.
+                    if (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        _ = LogData(ServiceLogPath, $"Download HTTP error: {(int)response.StatusCode} {response.StatusCode} — 收到錯誤回應而非檔案 (檢查 CloudFront 權限 / User-Agent)");
+                        throw new HttpRequestException($"Download failed: HTTP {(int)response.StatusCode} {response.StatusCode}");
+                    }
+
+                    // A 200 reply to a ranged request means the server sent the whole file. The
+                    // offset is reset, so the file opens with FileMode.Create below and is
+                    // overwritten rather than appended to.
+                    if (response.StatusCode == HttpStatusCode.OK && previouslyDownloadedBytes > 0)
+                    {
+                        DebugConfig.Log("Server does not support Range requests, restarting download");
+                        previouslyDownloadedBytes = 0;
+                        downloadedBytes = 0;
+                        isResumeDownload = false;
+                    }
+                    else if (response.StatusCode == HttpStatusCode.PartialContent)
+                    {
+                        DebugConfig.Log("Server supports Range requests, resuming download");
+                    }
+
+                    // For the WIM the configured size wins over the header. For example, 4.5 GB
+                    // gives 4.5 × 1024³ = 4,831,838,208 bytes.
+                    if (fileType == "WMISOURCE" && dHDISizeGB > 0)
+                    {
+                        totalFileSize = (long)(dHDISizeGB * 1024 * 1024 * 1024);
+                        DebugConfig.Log($"Using pre-configured file size for WIM: {totalFileSize} bytes ({dHDISizeGB:F2} GB)");
+                    }
+                    else
+                    {
+                        long contentLength = response.Content.Headers.ContentLength ?? 0;
+                        // On a 206 reply, Content-Length covers only the remaining part. For
+                        // example, 300 MB already saved plus a 700 MB reply gives a total of 1,000
+                        // MB. A missing length counts as 0, and that turns off the size checks
+                        // below.
+                        if (isResumeDownload && response.StatusCode == HttpStatusCode.PartialContent)
+                            totalFileSize = previouslyDownloadedBytes + contentLength;
+                        else
+                            totalFileSize = contentLength;
+                        DebugConfig.Log($"File size from HTTP Response: {totalFileSize} bytes ({totalFileSize / 1024.0 / 1024.0:F2} MB)");
+                    }
+                    _ = LogData(ServiceLogPath, $"Total file size: {totalFileSize} bytes");
+
+                    // A partial file that already reaches the expected size is treated as done
+                    // without reading the body. A total of 0 never takes this path.
+                    if (previouslyDownloadedBytes >= totalFileSize && totalFileSize > 0)
+                    {
+                        DebugConfig.Log("File already fully downloaded");
+                        isDownloadActive = false;
+                        UpdateProgress("100");
+                        ProcessInfo.Text = saveFileName + " Download Completed";
+                        await Task.Delay(1000);
+                        ProcessDownloadFile();
+                        return;
+                    }
+
+                    // The append mode must match the offset sent in the Range header. Otherwise
+                    // the saved bytes would be duplicated or lost.
+                    FileMode fileMode = isResumeDownload && previouslyDownloadedBytes > 0 ? FileMode.Append : FileMode.Create;
+                    using (Stream contentStream = await response.Content.ReadAsStreamAsync())
+                    using (var fileStream = new FileStream(fullPath, fileMode, FileAccess.Write, FileShare.None, 81920, true))
+                    {
+                        byte[] buffer = new byte[81920];
+                        DateTime lastUiUpdate = DateTime.Now;
+                        bool progressSeen = false;
+                        int bytesRead;
+                        while ((bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length, cts.Token)) > 0)
+                        {
+                            await fileStream.WriteAsync(buffer, 0, bytesRead, cts.Token);
+                            downloadedBytes += bytesRead;
+
+                            // The UI is updated and progress is logged at most every 100 ms. This
+                            // keeps Dispatcher.Invoke from running once per 80 KB block.
+                            if ((DateTime.Now - lastUiUpdate).TotalMilliseconds > 100)
+                            {
+                                lastUiUpdate = DateTime.Now;
+                                lastProgressUpdateTime = DateTime.Now;
+                                // The retry counter is cleared once per run, when new bytes have
+                                // actually arrived. A retry that keeps failing before any data
+                                // comes therefore still counts toward the limit.
+                                if (!progressSeen && downloadedBytes > previouslyDownloadedBytes)
+                                {
+                                    progressSeen = true;
+                                    Interlocked.Exchange(ref autoRetryCount, 0);
+                                }
+
+                                // The percentage counts bytes saved by earlier runs too, so a
+                                // resumed download starts from where it stopped rather than from
+                                // 0.
+                                int percentage = totalFileSize > 0 ? (int)(downloadedBytes * 100 / totalFileSize) : 0;
+                                Dispatcher.Invoke(() => UpdateProgress(percentage.ToString()));
+                                if (percentage > lastLoggedPercentage)
+                                {
+                                    lastLoggedPercentage = percentage;
+                                    _ = LogData(ServiceLogPath, $"Downloading Percentage: {percentage}%");
+                                }
+                            }
+                        }
+                    }
+
+                    downloadCheckTimer?.Stop();
+                    isDownloadActive = false;
+
+                    // The stream can end early without an error. A short file is turned into an
+                    // IOException so it goes through error handling. The USBSOURCE flag file is
+                    // kept, which marks the download as unfinished.
+                    if (totalFileSize > 0 && downloadedBytes < totalFileSize)
+                    {
+                        _ = LogData(ServiceLogPath, $"Download incomplete: {downloadedBytes:N0} / {totalFileSize:N0} bytes ({downloadedBytes * 100.0 / totalFileSize:F1}%), keeping flag for retry");
+                        throw new IOException($"Download incomplete: received {downloadedBytes} bytes, expected {totalFileSize} bytes");
+                    }
+
+                    if (fileType == "USBSOURCE")
+                    {
+                        try
+                        {
+                            // The flag is removed only after the size check has passed. Failing to
+                            // delete it is ignored, because the file itself is already complete.
+                            string flagPath = Path.Combine(sDownloadFolder.TrimEnd('\\'), ".bootsource_downloading");
+                            if (File.Exists(flagPath))
+                            {
+                                File.Delete(flagPath);
+                                _ = LogData(ServiceLogPath, "Download complete flag removed: " + flagPath);
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+
+                    Interlocked.Exchange(ref autoRetryCount, 0);
+                    isAutoRetrying = false;
+                    if (autoRetryCts != null)
+                    {
+                        autoRetryCts.Cancel();
+                        autoRetryCts.Dispose();
+                        autoRetryCts = null;
+                    }
+
+                    Dispatcher.Invoke(() =>
+                    {
+                        UpdateProgress("100");
+                        ProcessInfo.Text = saveFileName + " Download Completed";
+                    });
+                    await Task.Delay(3000);
+                    ProcessDownloadFile();
+                }
+                catch (OperationCanceledException)
+                {
+                    DebugConfig.Log("Download cancelled/paused");
+                    // The shared timer is stopped only if no newer run has taken over downloadCts.
+                    // A newer run would own its own check timer.
+                    if (downloadCts == cts)
+                        downloadCheckTimer?.Stop();
+                    if (isDownloadPaused)
+                    {
+                        DebugConfig.Log($"Download paused at {downloadedBytes} bytes");
+                        _ = LogData(ServiceLogPath, $"Download paused at {downloadedBytes} bytes");
+                    }
+                }
+                catch (HttpRequestException ex)
+                {
+                    // Cancellation can surface as an HTTP, IO or other exception. When this run's
+                    // token was cancelled it counts as a pause or abort, not an error, so
+                    // HandleDownloadError is not called and no retry is triggered.
+                    if (cts != null && cts.IsCancellationRequested)
+                    {
+                        DebugConfig.Log("Download aborted by cancellation (HTTP): " + ex.Message);
+                        if (downloadCts == cts)
+                            downloadCheckTimer?.Stop();
+                    }
+                    else
+                    {
+                        DebugConfig.Log("Download HTTP error: " + ex.Message);
+                        downloadCheckTimer?.Stop();
+                        HandleDownloadError(ex.Message);
+                    }
+                }
+                catch (IOException ex)
+                {
+                    if (cts != null && cts.IsCancellationRequested)
+                    {
+                        DebugConfig.Log("Download aborted by cancellation (IO): " + ex.Message);
+                        if (downloadCts == cts)
+                            downloadCheckTimer?.Stop();
+                    }
+                    else
+                    {
+                        DebugConfig.Log("Download IO error: " + ex.Message);
+                        downloadCheckTimer?.Stop();
+                        HandleDownloadError(ex.Message);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (cts != null && cts.IsCancellationRequested)
+                    {
+                        DebugConfig.Log("Download aborted by cancellation: " + ex.Message);
+                        if (downloadCts == cts)
+                            downloadCheckTimer?.Stop();
+                    }
+                    else
+                    {
+                        DebugConfig.Log("Download error: " + ex.Message);
+                        downloadCheckTimer?.Stop();
+                        HandleDownloadError(ex.Message);
+                    }
+                }
+            }
+            finally
+            {
+                // Shared fields are cleared only if they still point to this run's objects. A
+                // newer run may already have replaced them.
+                if (activeDownloadResponse == response)
+                    activeDownloadResponse = null;
+                try
+                {
+                    response?.Dispose();
+                }
+                catch
+                {
+                }
+
+                if (downloadCts == cts)
+                    downloadCts = null;
+                try
+                {
+                    cts?.Dispose();
+                }
+                catch
+                {
+                }
+
+                completionSource.TrySetResult(true);
+            }
+        }
+    }
+}
