@@ -47,6 +47,9 @@ namespace WelriDor
                 }
                 else
                 {
+                    // The marker keeps this version from asking again.
+                    Directory.CreateDirectory(dirPath);
+                    File.WriteAllText(filePath, "");
                     SNWindows.SetLicenseAccepted();
                     return;
                 }

@@ -2,6 +2,9 @@ using System.IO;
 
 namespace WelriDor
 {
+    public delegate void ProgressChangeDelegate(double Persentage, ref bool Cancel);
+    public delegate void Completedelegate();
+
     public class FileCopier
     {
         public event ProgressChangeDelegate  OnProgressChanged;

@@ -12,19 +12,19 @@ namespace WelriDor
     /// </summary>
     public class PNValidationService
     {
+        // The recovery media server; the environment variable GRMU_SERVER replaces it when set.
+        public static readonly string ServerUrl = Environment.GetEnvironmentVariable("GRMU_SERVER") ?? "https://recovery-media.example";
+
         // API endpoints on the recovery media server
-        private const string BLACKLIST_API = "https://recovery-media.example/grmu-blacklist.aspx";
-        private const string CUSTOMIZED_ALLOWLIST_API = "https://recovery-media.example/grmu-customized-allowlist.aspx";
+        private static readonly string BLACKLIST_API = ServerUrl + "/grmu-blacklist.aspx";
+        private static readonly string CUSTOMIZED_ALLOWLIST_API = ServerUrl + "/grmu-customized-allowlist.aspx";
 
         // Static cache for performance
         private static List<string> _blacklistCache = null;
         private static List<string> _customizedAllowlistCache = null;
-        /// <summary>
-        /// One timestamp is shared by both caches, so fetching either list restarts the five-minute
-        /// window for the other as well; a list loaded earlier can therefore be served for more
-        /// than five minutes after its own fetch.
-        /// </summary>
-        private static DateTime _lastCacheTime = DateTime.MinValue;
+        // Each list has its own fetch time, so one list's fetch never makes the other look fresh.
+        private static DateTime _blacklistCacheTime = DateTime.MinValue;
+        private static DateTime _customizedAllowlistCacheTime = DateTime.MinValue;
         private static readonly TimeSpan CACHE_DURATION = TimeSpan.FromMinutes(5); // Cache for 5 minutes
 
         // HttpClient for API calls
@@ -272,7 +272,7 @@ namespace WelriDor
         private static async Task<List<string>> GetBlacklistAsync()
         {
             // Return cached data if still valid
-            if (_blacklistCache != null && (DateTime.Now - _lastCacheTime) < CACHE_DURATION)
+            if (_blacklistCache != null && (DateTime.Now - _blacklistCacheTime) < CACHE_DURATION)
             {
                 return _blacklistCache;
             }
@@ -286,9 +286,7 @@ namespace WelriDor
                 
                 // Update cache
                 _blacklistCache = blacklist;
-                // This also refreshes the allowlist's freshness, because both lists read the same
-                // _lastCacheTime.
-                _lastCacheTime = DateTime.Now;
+                _blacklistCacheTime = DateTime.Now;
                 
                 DebugConfig.Log($"PNValidationService: Loaded {blacklist.Count} entries from blacklist");
                 return blacklist;
@@ -318,7 +316,7 @@ namespace WelriDor
         private static async Task<List<string>> GetCustomizedAllowlistAsync()
         {
             // Return cached data if still valid
-            if (_customizedAllowlistCache != null && (DateTime.Now - _lastCacheTime) < CACHE_DURATION)
+            if (_customizedAllowlistCache != null && (DateTime.Now - _customizedAllowlistCacheTime) < CACHE_DURATION)
             {
                 return _customizedAllowlistCache;
             }
@@ -332,9 +330,7 @@ namespace WelriDor
                 
                 // Update cache
                 _customizedAllowlistCache = allowlist;
-                // This also refreshes the blacklist's freshness, because both lists read the same
-                // _lastCacheTime.
-                _lastCacheTime = DateTime.Now;
+                _customizedAllowlistCacheTime = DateTime.Now;
                 
                 DebugConfig.Log($"PNValidationService: Loaded {allowlist.Count} entries from customized allowlist");
                 return allowlist;
@@ -388,9 +384,8 @@ namespace WelriDor
         {
             _blacklistCache = null;
             _customizedAllowlistCache = null;
-            // Resetting the timestamp is needed as well, since a null cache alone already forces a
-            // fetch but the shared time would otherwise stay valid for the other list.
-            _lastCacheTime = DateTime.MinValue;
+            _blacklistCacheTime = DateTime.MinValue;
+            _customizedAllowlistCacheTime = DateTime.MinValue;
             DebugConfig.Log("PNValidationService: Cache cleared");
         }
 
@@ -402,7 +397,7 @@ namespace WelriDor
             try
             {
                 DebugConfig.Log("PNValidationService: Preloading blacklist and allowlist...");
-                // Both fetches run at once and each writes _lastCacheTime. Their own catch blocks
+                // Both fetches run at once, each setting its own cache time. Their own catch blocks
                 // handle failures, so this outer catch rarely runs.
                 await Task.WhenAll(
                     GetBlacklistAsync(),

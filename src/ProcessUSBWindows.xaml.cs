@@ -2,10 +2,8 @@ using Amazon;
 using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
-using CommonFunc;
 using Ionic.Zip;
 using Microsoft.Win32;
-using SharpVectors.Converters;
 using System;
 using System.IO;
 using System.Linq;
@@ -37,6 +35,65 @@ namespace WelriDor
             ConnectionError,
             DownloadStalled,
             Custom
+        }
+
+        private const string ServiceLogPath = @"C:\ProgramData\Privobex\GRMU20\Service.log";
+        private const string DownloadPath = @"C:\ProgramData\Privobex\GRMU20\Download\";
+
+        private const uint ES_CONTINUOUS = 0x80000000;
+        private const uint ES_SYSTEM_REQUIRED = 0x00000001;
+
+        [DllImport("kernel32.dll")]
+        private static extern uint SetThreadExecutionState(uint esFlags);
+
+        // LogData's calls overlap, so their writes to the log file take turns.
+        private static readonly SemaphoreSlim logLock = new SemaphoreSlim(1, 1);
+
+        private string sUSBDrive;
+        private string sDiskDescription;
+        private string sSourceUrl;
+        private bool bskipUSB;
+        private bool bSessionInfoLogged;
+
+        private DispatcherTimer USBFormatTimer;
+        private DispatcherTimer DownLoadHDITimer;
+        private DispatcherTimer downloadCheckTimer;
+
+        private Task activeDownloadTask;
+        private int autoRetryCount;
+        private bool isAutoRetrying;
+        private CancellationTokenSource autoRetryCts;
+
+        private string currentDownloadURL;
+        private string currentSavePath;
+        private string currentSaveFileName;
+        private string currentFileType;
+
+        private string sDownloadFilePath;
+        private string sDownloadFileName;
+        private string sDownloadFolder;
+        private string sDwonloadFileType;
+
+        private HttpClient resumableHttpClient;
+        private CancellationTokenSource downloadCts;
+        private HttpResponseMessage activeDownloadResponse;
+        private long previouslyDownloadedBytes;
+        private long downloadedBytes;
+        private long totalFileSize;
+        private bool isResumeDownload;
+        private bool isDownloadActive;
+        private bool isDownloadPaused;
+        // Nothing gives the image's size, so it stays 0 and the size comes from the reply.
+        private double dHDISizeGB = 0;
+        private DateTime lastProgressUpdateTime;
+        private int lastLoggedPercentage;
+
+        public ProcessUSBWindows(string usbDrive, string diskDescription, string sourceUrl)
+        {
+            InitializeComponent();
+            sUSBDrive = usbDrive;
+            sDiskDescription = diskDescription;
+            sSourceUrl = sourceUrl;
         }
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -468,6 +525,333 @@ namespace WelriDor
                 }
 
                 completionSource.TrySetResult(true);
+            }
+        }
+
+        private void PreventSystemSleep()
+        {
+            SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED);
+        }
+
+        private async void USBFormatTimerProcess(object sender, EventArgs e)
+        {
+            USBFormatTimer.Stop();
+            bool bFormatted = await Task.Run(() => FormatUSBDrive());
+            if (bFormatted)
+            {
+                _ = LogData(ServiceLogPath, sDiskDescription + " formatted as NTFS");
+                SuspendBTN.IsEnabled = true;
+                SuspendBTN.Opacity = 1;
+                DownloadUSBBootFiles();
+            }
+            else
+            {
+                ShowUSBRetryPage($"{sDiskDescription} could not be formatted.");
+                USBFormatTimer.Start();
+            }
+        }
+
+        /// <summary>
+        /// Quick-formats the drive's volume as NTFS, so an image over 4 GB fits. False when the
+        /// volume is gone, WMI fails or Format returns non-zero.
+        /// </summary>
+        private bool FormatUSBDrive()
+        {
+            try
+            {
+                string driveLetter = sUSBDrive.TrimEnd('\\');
+                using (ManagementClass volumeClass = new ManagementClass("Win32_Volume"))
+                {
+                    foreach (ManagementObject volume in volumeClass.GetInstances())
+                    {
+                        if (string.Equals(volume["DriveLetter"] as string, driveLetter, StringComparison.OrdinalIgnoreCase))
+                        {
+                            string label = volume["Label"] as string ?? "";
+                            object result = volume.InvokeMethod("Format", new object[] { "NTFS", true, 4096u, label, false });
+                            DebugConfig.Log("USB format result: " + result);
+                            return Convert.ToUInt32(result) == 0;
+                        }
+                    }
+                }
+                DebugConfig.Log("USB format: volume " + driveLetter + " not found");
+            }
+            catch (Exception ex)
+            {
+                DebugConfig.Log("USB format error: " + ex.Message);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Shows USBRetryPage and returns when Continue is pressed; Exit ends the program.
+        /// </summary>
+        private void ShowUSBRetryPage(string message)
+        {
+            _ = LogData(ServiceLogPath, message);
+            USBRetryPage retryPage = new USBRetryPage();
+            retryPage.ErrorContent1.Content = message;
+            retryPage.ErrorContent2.Content = "Please reconnect the USB drive and press Continue.";
+            retryPage.ShowDialog();
+        }
+
+        private void DownloadUSBBootFiles()
+        {
+            StartSourceDownload("USBBoot.zip", "USBSOURCE");
+        }
+
+        private void DownLoadHDITimerProcess(object sender, EventArgs e)
+        {
+            DownLoadHDITimer.Stop();
+            SuspendBTN.IsEnabled = true;
+            SuspendBTN.Opacity = 1;
+            StartSourceDownload("install.wim", "WMISOURCE");
+        }
+
+        /// <summary>
+        /// Downloads one file of the image folder, asking first whether a complete earlier copy
+        /// should be fetched again. Only the boot files keep a flag while they download, so a flag
+        /// beside a partial zip resumes it without asking.
+        /// </summary>
+        private void StartSourceDownload(string fileName, string fileType)
+        {
+            lastLoggedPercentage = 0;
+            bool bUseFlag = fileType == "USBSOURCE";
+            string filePath = Path.Combine(DownloadPath, fileName);
+            string flagPath = Path.Combine(DownloadPath.TrimEnd('\\'), ".bootsource_downloading");
+
+            if (File.Exists(filePath) && !(bUseFlag && File.Exists(flagPath)))
+            {
+                DownloadConfirmationPopup confirmationPopup = new DownloadConfirmationPopup();
+                confirmationPopup.Owner = this;
+                if (bUseFlag)
+                    confirmationPopup.SetUSBBootFilesMessage();
+                else
+                    confirmationPopup.SetSystemImageMessage();
+                confirmationPopup.ShowDialog();
+
+                if (!confirmationPopup.UserWantsRedownload)
+                {
+                    sDownloadFilePath = filePath;
+                    sDownloadFileName = fileName;
+                    sDownloadFolder = DownloadPath;
+                    sDwonloadFileType = fileType;
+                    ProcessDownloadFile();
+                    return;
+                }
+                File.Delete(filePath);
+            }
+
+            if (bUseFlag)
+            {
+                Directory.CreateDirectory(DownloadPath);
+                File.WriteAllText(flagPath, "");
+            }
+            ProcessInfo.Text = "Downloading " + fileName + "...";
+            DownloadFileWithResume(sSourceUrl + fileName, fileName, DownloadPath, false, fileType);
+        }
+
+        /// <summary>
+        /// Puts a completed download on the drive: the boot files are extracted to its root, the
+        /// system image is copied to sources\install.wim.
+        /// </summary>
+        private async void ProcessDownloadFile()
+        {
+            SuspendBTN.IsEnabled = false;
+            SuspendBTN.Opacity = 0.5;
+
+            if (sDwonloadFileType == "USBSOURCE")
+            {
+                ProcessInfo.Text = "Extracting the USB boot files to " + sDiskDescription + "...";
+                try
+                {
+                    await Task.Run(() =>
+                    {
+                        using (ZipFile zip = ZipFile.Read(sDownloadFilePath))
+                        {
+                            zip.ExtractAll(sUSBDrive, ExtractExistingFileAction.OverwriteSilently);
+                        }
+                    });
+                }
+                catch (Exception ex)
+                {
+                    DebugConfig.Log("Extract error: " + ex.Message);
+                    ShowUSBRetryPage("The USB boot files could not be written to " + sDiskDescription + ".");
+                    ProcessDownloadFile();
+                    return;
+                }
+                _ = LogData(ServiceLogPath, "USB boot files extracted to " + sUSBDrive);
+                DownLoadHDITimer.Start();
+            }
+            else if (sDwonloadFileType == "WMISOURCE")
+            {
+                ProcessInfo.Text = "Copying the system image to " + sDiskDescription + "...";
+                string destPath = sUSBDrive + @"sources\install.wim";
+                try
+                {
+                    await Task.Run(() =>
+                    {
+                        // FileCopier never overwrites, so a partly copied image goes first.
+                        Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                        if (File.Exists(destPath))
+                            File.Delete(destPath);
+                        FileCopier copier = new FileCopier(sDownloadFilePath, destPath);
+                        copier.OnProgressChanged += (double Persentage, ref bool Cancel) =>
+                        {
+                            Dispatcher.Invoke(() => UpdateProgress(((int)Persentage).ToString()));
+                        };
+                        copier.Copy();
+                    });
+                }
+                catch (Exception ex)
+                {
+                    DebugConfig.Log("Copy error: " + ex.Message);
+                    ShowUSBRetryPage("The system image could not be copied to " + sDiskDescription + ".");
+                    ProcessDownloadFile();
+                    return;
+                }
+                _ = LogData(ServiceLogPath, "System image copied to " + destPath);
+                UpdateProgress("100");
+                ProcessInfo.Text = "The recovery media is ready. You can remove " + sDiskDescription + ".";
+            }
+        }
+
+        private void UpdateProgress(string percent)
+        {
+            ProcessProgressBar.Value = double.Parse(percent);
+            ProgressPercent.Text = percent + "%";
+        }
+
+        private async Task LogData(string path, string message)
+        {
+            await logLock.WaitAsync();
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                await File.AppendAllTextAsync(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine);
+            }
+            catch (IOException ex)
+            {
+                DebugConfig.Log("LogData error: " + ex.Message);
+            }
+            finally
+            {
+                logLock.Release();
+            }
+        }
+
+        private void TryLogSessionInfoOnce()
+        {
+            if (bSessionInfoLogged)
+                return;
+            bSessionInfoLogged = true;
+            _ = LogData(ServiceLogPath, "App version: " + Assembly.GetExecutingAssembly().GetName().Version
+                                        + ", OS: " + Environment.OSVersion
+                                        + ", download host: " + new Uri(currentDownloadURL).Host);
+        }
+
+        /// <summary>
+        /// Watches the running download every 5 s; 60 s without progress counts as a stall and
+        /// goes through HandleDownloadError like any other failure.
+        /// </summary>
+        private void StartDownloadCheckTimer()
+        {
+            downloadCheckTimer?.Stop();
+            lastProgressUpdateTime = DateTime.Now;
+            downloadCheckTimer = new DispatcherTimer();
+            downloadCheckTimer.Interval = TimeSpan.FromSeconds(5);
+            downloadCheckTimer.Tick += (sender, e) =>
+            {
+                if (isDownloadActive && !isDownloadPaused && (DateTime.Now - lastProgressUpdateTime).TotalSeconds >= 60)
+                {
+                    downloadCheckTimer.Stop();
+                    DebugConfig.Log("Download stalled");
+                    _ = LogData(ServiceLogPath, $"Download stalled: no progress for 60 s at {downloadedBytes} bytes");
+                    PauseResumableDownload();
+                    HandleDownloadError("Download stalled");
+                }
+            };
+            downloadCheckTimer.Start();
+        }
+
+        /// <summary>
+        /// Stops the running download. isDownloadPaused is left alone: it marks only a pause the
+        /// user asked for.
+        /// </summary>
+        private void PauseResumableDownload()
+        {
+            try
+            {
+                downloadCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            isDownloadActive = false;
+            downloadCheckTimer?.Stop();
+        }
+
+        private async void HandleDownloadError(string message)
+        {
+            _ = LogData(ServiceLogPath, "Download error: " + message);
+
+            if (autoRetryCount < 3)
+            {
+                int retry = Interlocked.Increment(ref autoRetryCount);
+                isAutoRetrying = true;
+                ProcessInfo.Text = $"Download failed, retrying ({retry}/3)...";
+
+                CancellationTokenSource retryCts = new CancellationTokenSource();
+                autoRetryCts = retryCts;
+                try
+                {
+                    await Task.Delay(5000, retryCts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                DownloadFileWithResume(currentDownloadURL, currentSaveFileName, currentSavePath, true, currentFileType);
+                return;
+            }
+
+            isDownloadPaused = true;
+            SuspendBTN.Content = "Resume";
+            ErrorPage3 errorPage = new ErrorPage3();
+            errorPage.Owner = this;
+            errorPage.Title.Content = "Download Error";
+            errorPage.ErrorContent1.Content = message;
+            errorPage.ErrorContent2.Content = "Please check the network connection and press Resume.";
+            errorPage.ShowDialog();
+        }
+
+        private void SuspendBTN_Click(object sender, RoutedEventArgs e)
+        {
+            if (!isDownloadPaused)
+            {
+                isDownloadPaused = true;
+                PauseResumableDownload();
+                SuspendBTN.Content = "Resume";
+                ProcessSuspendedPopup suspendedPopup = new ProcessSuspendedPopup();
+                suspendedPopup.Owner = this;
+                suspendedPopup.ShowDialog();
+            }
+            else
+            {
+                isDownloadPaused = false;
+                SuspendBTN.Content = "Suspend";
+                DownloadFileWithResume(currentDownloadURL, currentSaveFileName, currentSavePath, false, currentFileType);
+            }
+        }
+
+        private void CloseBTN_Click(object sender, RoutedEventArgs e)
+        {
+            ExitConfirmationPopup exitPopup = new ExitConfirmationPopup();
+            exitPopup.Owner = this;
+            exitPopup.ShowDialog();
+            if (exitPopup.UserWantsExit)
+            {
+                PauseResumableDownload();
+                Application.Current.Shutdown();
             }
         }
     }
