@@ -384,8 +384,6 @@ namespace WelriDor
         {
             _blacklistCache = null;
             _customizedAllowlistCache = null;
-            _blacklistCacheTime = DateTime.MinValue;
-            _customizedAllowlistCacheTime = DateTime.MinValue;
             DebugConfig.Log("PNValidationService: Cache cleared");
         }
 
