@@ -290,8 +290,10 @@ namespace WelriDor
                     TryLogSessionInfoOnce();
 
                     // Only 200 and 206 count as success. Any other status, for example an error
-                    // page, is thrown so it is never written into the file.
-                    if (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.PartialContent)
+                    // page, is thrown so it is never written into the file. A 416 reply to a
+                    // ranged request means the saved bytes already reach the end of the file.
+                    bool rangeAlreadyComplete = isResumeDownload && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable;
+                    if (!rangeAlreadyComplete && response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.PartialContent)
                     {
                         _ = LogData(ServiceLogPath, $"Download HTTP error: {(int)response.StatusCode} {response.StatusCode} — 收到錯誤回應而非檔案 (檢查 CloudFront 權限 / User-Agent)");
                         throw new HttpRequestException($"Download failed: HTTP {(int)response.StatusCode} {response.StatusCode}");
@@ -334,9 +336,9 @@ namespace WelriDor
                     }
                     _ = LogData(ServiceLogPath, $"Total file size: {totalFileSize} bytes");
 
-                    // A partial file that already reaches the expected size is treated as done
-                    // without reading the body. A total of 0 never takes this path.
-                    if (previouslyDownloadedBytes >= totalFileSize && totalFileSize > 0)
+                    // A partial file that already reaches the expected size, or that the server
+                    // has no more bytes for, is treated as done without reading the body.
+                    if ((previouslyDownloadedBytes >= totalFileSize && totalFileSize > 0) || rangeAlreadyComplete)
                     {
                         DebugConfig.Log("File already fully downloaded");
                         isDownloadActive = false;
