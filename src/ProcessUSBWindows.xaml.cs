@@ -100,10 +100,10 @@ namespace WelriDor
         {
             DebugConfig.Log("ProcessUSBWindows - Window_Loaded");
 
-            // Step 1: Prevent system sleep during operations
+            // Prevent system sleep during operations
             PreventSystemSleep();
 
-            // Step 2: Initialize UI
+            // Initialize UI
             ProcessInfo.Text = "Initializing...";
             appVersion.Content = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             Topmost = false;
@@ -113,10 +113,10 @@ namespace WelriDor
                 Topmost = false;
             };
 
-            // Step 4: Determine the workflow
+            // Determine the workflow
             bskipUSB = false;
 
-            // Step 5: Execute workflow
+            // Execute workflow
             if (!bskipUSB)
             {
                 DebugConfig.Log("Starting USB format process");
