@@ -72,7 +72,7 @@ namespace WelriDor
         private string sDownloadFilePath;
         private string sDownloadFileName;
         private string sDownloadFolder;
-        private string sDwonloadFileType;
+        private string sDownloadFileType;
 
         private HttpClient resumableHttpClient;
         private CancellationTokenSource downloadCts;
@@ -221,7 +221,7 @@ namespace WelriDor
                     sDownloadFilePath = fullPath;
                     sDownloadFileName = saveFileName;
                     sDownloadFolder = savePath;
-                    sDwonloadFileType = fileType;
+                    sDownloadFileType = fileType;
 
                     // The client is created once and reused across retries and resumes. The 24 h
                     // timeout covers the whole transfer, because the response is read as a stream
@@ -636,7 +636,7 @@ namespace WelriDor
                     sDownloadFilePath = filePath;
                     sDownloadFileName = fileName;
                     sDownloadFolder = DownloadPath;
-                    sDwonloadFileType = fileType;
+                    sDownloadFileType = fileType;
                     ProcessDownloadFile();
                     return;
                 }
@@ -661,7 +661,7 @@ namespace WelriDor
             SuspendBTN.IsEnabled = false;
             SuspendBTN.Opacity = 0.5;
 
-            if (sDwonloadFileType == "USBSOURCE")
+            if (sDownloadFileType == "USBSOURCE")
             {
                 ProcessInfo.Text = "Extracting the USB boot files to " + sDiskDescription + "...";
                 try
@@ -684,7 +684,7 @@ namespace WelriDor
                 _ = LogData(ServiceLogPath, "USB boot files extracted to " + sUSBDrive);
                 DownLoadHDITimer.Start();
             }
-            else if (sDwonloadFileType == "WMISOURCE")
+            else if (sDownloadFileType == "WMISOURCE")
             {
                 ProcessInfo.Text = "Copying the system image to " + sDiskDescription + "...";
                 string destPath = sUSBDrive + @"sources\install.wim";
