@@ -316,7 +316,7 @@ namespace WelriDor
 
                     // For the WIM the configured size wins over the header. For example, 4.5 GB
                     // gives 4.5 × 1024³ = 4,831,838,208 bytes.
-                    if (fileType == "WMISOURCE" && dHDISizeGB > 0)
+                    if (fileType == "WIMSOURCE" && dHDISizeGB > 0)
                     {
                         totalFileSize = (long)(dHDISizeGB * 1024 * 1024 * 1024);
                         DebugConfig.Log($"Using pre-configured file size for WIM: {totalFileSize} bytes ({dHDISizeGB:F2} GB)");
@@ -606,7 +606,7 @@ namespace WelriDor
             DownLoadHDITimer.Stop();
             SuspendBTN.IsEnabled = true;
             SuspendBTN.Opacity = 1;
-            StartSourceDownload("install.wim", "WMISOURCE");
+            StartSourceDownload("install.wim", "WIMSOURCE");
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace WelriDor
                 _ = LogData(ServiceLogPath, "USB boot files extracted to " + sUSBDrive);
                 DownLoadHDITimer.Start();
             }
-            else if (sDownloadFileType == "WMISOURCE")
+            else if (sDownloadFileType == "WIMSOURCE")
             {
                 ProcessInfo.Text = "Copying the system image to " + sDiskDescription + "...";
                 string destPath = sUSBDrive + @"sources\install.wim";
