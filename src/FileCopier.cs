@@ -2,7 +2,7 @@ using System.IO;
 
 namespace WelriDor
 {
-    public delegate void ProgressChangeDelegate(double Persentage, ref bool Cancel);
+    public delegate void ProgressChangeDelegate(double Percentage, ref bool Cancel);
     public delegate void Completedelegate();
 
     public class FileCopier
@@ -18,7 +18,7 @@ namespace WelriDor
             this.DestFilePath = Dest;
             // Empty handlers keep both events non-null, so Copy can raise them without a null
             // check.
-            OnProgressChanged += new ProgressChangeDelegate(delegate (double Persentage, ref bool Cancel) { });
+            OnProgressChanged += new ProgressChangeDelegate(delegate (double Percentage, ref bool Cancel) { });
             OnComplete += new Completedelegate(delegate () { });
         }
 
@@ -41,14 +41,14 @@ namespace WelriDor
                         totalBytes += currentBlockSize;
                         // Percent of the source length copied so far; e.g. 3 MiB of a 12 MiB file
                         // gives 25.0.
-                        double persentage = (double)totalBytes * 100.0 / fileLength;
+                        double percentage = (double)totalBytes * 100.0 / fileLength;
 
                         dest.Write(buffer, 0, currentBlockSize);
 
                         // Reset before each report so a handler must set Cancel on every call to
                         // stop.
                         Cancel = false;
-                        OnProgressChanged(persentage, ref Cancel);
+                        OnProgressChanged(percentage, ref Cancel);
 
                         // On cancel the partly written destination file is left in place.
                         if (Cancel == true)

@@ -697,9 +697,9 @@ namespace WelriDor
                         if (File.Exists(destPath))
                             File.Delete(destPath);
                         FileCopier copier = new FileCopier(sDownloadFilePath, destPath);
-                        copier.OnProgressChanged += (double Persentage, ref bool Cancel) =>
+                        copier.OnProgressChanged += (double Percentage, ref bool Cancel) =>
                         {
-                            Dispatcher.Invoke(() => UpdateProgress(((int)Persentage).ToString()));
+                            Dispatcher.Invoke(() => UpdateProgress(((int)Percentage).ToString()));
                         };
                         copier.Copy();
                     });

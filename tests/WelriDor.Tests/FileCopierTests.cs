@@ -30,7 +30,7 @@ namespace WelriDor.Tests
             string dest = Path.Combine(folder, "copy.wim");
             double lastPercentage = 0;
             FileCopier copier = new FileCopier(source, dest);
-            copier.OnProgressChanged += (double Persentage, ref bool Cancel) => lastPercentage = Persentage;
+            copier.OnProgressChanged += (double Percentage, ref bool Cancel) => lastPercentage = Percentage;
 
             copier.Copy();
 
@@ -45,7 +45,7 @@ namespace WelriDor.Tests
             string dest = Path.Combine(folder, "copy.wim");
             bool completed = false;
             FileCopier copier = new FileCopier(source, dest);
-            copier.OnProgressChanged += (double Persentage, ref bool Cancel) => Cancel = true;
+            copier.OnProgressChanged += (double Percentage, ref bool Cancel) => Cancel = true;
             copier.OnComplete += () => completed = true;
 
             copier.Copy();
