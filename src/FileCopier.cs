@@ -41,7 +41,7 @@ namespace WelriDor
                         totalBytes += currentBlockSize;
                         // Percent of the source length copied so far; e.g. 3 MiB of a 12 MiB file
                         // gives 25.0.
-                        double percentage = (double)totalBytes * 100.0 / fileLength;
+                        double percentage = totalBytes * 100.0 / fileLength;
 
                         dest.Write(buffer, 0, currentBlockSize);
 
